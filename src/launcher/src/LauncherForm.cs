@@ -67,7 +67,7 @@ namespace OpenTIELauncher
                     string publicKey;
                     using (Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("update-public-key.xml"))
                     using (StreamReader r = new StreamReader(s)) publicKey = r.ReadToEnd();
-                    UpdateCore core = new UpdateCore(root, publicKey, new Uri("https://updates.example/opentie-updates/"), null);
+                    UpdateCore core = new UpdateCore(root, publicKey, new Uri(Environment.GetEnvironmentVariable("OPENTIE_UPDATE_SERVER") ?? "https://updates.example/opentie-updates/"), null);
                     if (checkOnly)
                     {
                         if (!offline) GameLaunch.ProtectSettings();
@@ -83,7 +83,7 @@ namespace OpenTIELauncher
                     {
                         if (renderPath != null)
                         {
-                            form.CreateControl();
+                            form.Show();
                             using (Bitmap b = new Bitmap(form.ClientSize.Width, form.ClientSize.Height))
                             {
                                 using (Graphics g = Graphics.FromImage(b)) g.Clear(form.BackColor);
