@@ -2,7 +2,7 @@
 # Starts the OpenTIE Launcher under Mono against the stand-in release server in stubs/update-server,
 # which serves a sample release: the stand-in game client (stubs/game) and the sample packs (stubs/samples).
 # Arguments pass to the launcher (an opentie:// link, --check-only --root R --result F, ...).
-# OPENTIE_STUB_PORT sets the server's port (8443); OPENTIE_STUB_LAUNCHER names a launcher exe to publish.
+# OPENTIE_STUB_PORT sets the server's port (8443).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 state="$here/.run"
@@ -23,7 +23,7 @@ if [ ! -f "$state/zoneinfo/Pacific Standard Time" ]; then
 fi
 export TZDIR="$state/zoneinfo"
 python3 "$here/update-server/server.py" publish "$state/server" --base "https://localhost:$port" \
-  --client "$here/game/bin/Debug/net48" --hd "$here/samples/hd" --data "$here/samples/data" ${OPENTIE_STUB_LAUNCHER:+--launcher "$OPENTIE_STUB_LAUNCHER"}
+  --client "$here/game/bin/Debug/net48" --hd "$here/samples/hd" --data "$here/samples/data"
 python3 "$here/update-server/server.py" serve "$state/server" --port "$port" --cert "$state/cert.pem" --key "$state/key.pem" 2>"$state/server.log" &
 server=$!
 trap 'kill $server' EXIT
