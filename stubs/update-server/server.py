@@ -7,7 +7,7 @@ and the manifest payload is signed with update-private-key.xml beside this file.
 serve: an HTTPS file server on 127.0.0.1 for that tree; a "Range: bytes=N-" request gets 206 and
 the rest of the file, so the launcher can resume a download.
 """
-import argparse, base64, hashlib, http.server, io, json, os, re, shutil, ssl, time, zipfile
+import argparse, base64, hashlib, http.server, io, json, os, re, ssl, time, zipfile
 import xml.etree.ElementTree as ElementTree
 from cryptography.hazmat.primitives import hashes
 from cryptography.hazmat.primitives.asymmetric import padding, rsa
@@ -22,19 +22,22 @@ def signing_key():
     return rsa.RSAPrivateNumbers(n["P"], n["Q"], n["D"], n["DP"], n["DQ"], n["InverseQ"], public).private_key()
 
 
-def zip_folder(folder, prefix=""):
-    """Zips every file below folder, with fixed dates so the same files give the same archive."""
+def read(folder):
+    files = {}
+    for top, _, names in os.walk(folder):
+        for name in names:
+            path = os.path.join(top, name)
+            files[os.path.relpath(path, folder).replace(os.sep, "/")] = open(path, "rb").read()
+    return files
+
+
+def zip_files(files, prefix=""):
+    """Zips the files with fixed dates, so that the same files give the same archive."""
     data = io.BytesIO()
     with zipfile.ZipFile(data, "w", zipfile.ZIP_DEFLATED) as archive:
-        for path in sorted(walk(folder)):
-            archive.writestr(zipfile.ZipInfo(prefix + path, (2026, 1, 1, 0, 0, 0)), open(os.path.join(folder, path), "rb").read())
+        for path in sorted(files):
+            archive.writestr(zipfile.ZipInfo(prefix + path, (2026, 1, 1, 0, 0, 0)), files[path])
     return data.getvalue()
-
-
-def walk(folder):
-    for top, _, files in os.walk(folder):
-        for name in files:
-            yield os.path.relpath(os.path.join(top, name), folder).replace(os.sep, "/")
 
 
 def store(tree, relative, data):
@@ -45,7 +48,7 @@ def store(tree, relative, data):
 
 
 def pack(tree, base, kind, folder):
-    data = zip_folder(folder)
+    data = zip_files(read(folder))
     sha = hashlib.sha256(data).hexdigest()
     store(tree, "%s/%s.zip" % (kind, sha), data)
     return {"url": "%s%s/%s.zip" % (base, kind, sha), "sha256": sha, "size": len(data)}
@@ -54,17 +57,12 @@ def pack(tree, base, kind, folder):
 def publish(args):
     tree = os.path.join(args.out, "opentie-updates")
     base = args.base.rstrip("/") + "/opentie-updates/"
-    files = {path: open(os.path.join(args.client, path), "rb").read() for path in walk(args.client) if path != "SHA256SUMS.txt"}
+    files = read(args.client)
+    files.pop("SHA256SUMS.txt", None)
     sums = "".join("%s  %s\n" % (hashlib.sha256(files[path]).hexdigest(), path) for path in sorted(files)).encode()
     version = hashlib.sha1(sums).hexdigest()
     entry = "OpenTIE-" + version[:12]
-    staging = os.path.join(args.out, "staging")
-    shutil.rmtree(staging, ignore_errors=True)
-    for path, data in files.items():
-        store(staging, path, data)
-    store(staging, "SHA256SUMS.txt", sums)
-    release = zip_folder(staging, entry + "/")
-    shutil.rmtree(staging)
+    release = zip_files(dict(files, **{"SHA256SUMS.txt": sums}), entry + "/")
     sha = hashlib.sha256(release).hexdigest()
     store(tree, "releases/%s.zip" % sha, release)
     latest = os.path.join(tree, "latest.json")
