@@ -136,7 +136,7 @@ namespace OpenTIELauncher.Tests
             using (var rig = new Rig())
             {
                 UpdateCore core = rig.Core();
-                core.InstallGameData(rig.Save(rig.Pack("data", Rig.GameFiles)), Path.Combine(rig.Root, "game-data"));
+                rig.InstallGameFiles();
                 core.InstallHdPack(rig.Save(rig.Pack("hd", Rig.HdFiles)), rig.Remastered);
                 File.WriteAllText(Path.Combine(rig.Settings, "config.yaml"), Rig.Config.Replace("original", "remastered"));
                 GameLaunch.WriteHdMode(rig.Local, GameLaunch.HdGraphicsMode.FourByThree);
@@ -156,7 +156,7 @@ namespace OpenTIELauncher.Tests
             using (var rig = new Rig())
             {
                 UpdateCore core = rig.Core();
-                core.InstallGameData(rig.Save(rig.Pack("data", Rig.GameFiles)), Path.Combine(rig.Root, "game-data"));
+                rig.InstallGameFiles();
                 var old = rig.Pack("hd", Rig.HdFiles);
                 core.InstallHdPack(rig.Save(old), rig.Remastered, (string)old["sha256"]);
                 GameLaunch.WriteHdMode(rig.Local, GameLaunch.HdGraphicsMode.SixteenByNine);
@@ -208,7 +208,7 @@ namespace OpenTIELauncher.Tests
                 try { Assert.Equal(0, Program.Main(new[] { link, "--root", rig.Root })); }
                 finally { finished.Set(); running.Join(); }
                 Assert.Equal(link, File.ReadAllText(Path.Combine(rig.Root, "web-launch.txt")));
-                rig.Core().InstallGameData(rig.Save(rig.Pack("data", Rig.GameFiles)), Path.Combine(rig.Root, "game-data"));
+                rig.InstallGameFiles();
                 rig.Publish(rig.Release());
                 rig.Show(rig.Core());
                 Assert.EndsWith("OPENTIE_COOP_CALLSIGN=Gold Two OPENTIE_COOP_LAUNCH_MISSION=tod1m1 OPENTIE_COOP_PLAYERS=4 OPENTIE_COOP_ROOM_NAME=Pilot Night OPENTIE_COOP_SERVER=203.0.113.10:27961 OPENTIE_COOP_WEB_ROLE=host OPENTIE_COOP_WEB_ROOM=0A1B2C3E", rig.LaunchLog());

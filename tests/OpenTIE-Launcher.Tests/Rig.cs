@@ -131,6 +131,11 @@ namespace OpenTIELauncher.Tests
             return path;
         }
 
+        public void InstallGameFiles()
+        {
+            Core().InstallGameData(Save(Pack("data", GameFiles)), Path.Combine(Root, "game-data"));
+        }
+
         public void Publish(Dictionary<string, object> payload)
         {
             Served["/opentie-updates/latest.json"] = Sign(payload);
