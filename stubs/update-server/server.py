@@ -50,8 +50,9 @@ def store(tree, relative, data):
 def pack(tree, base, kind, folder):
     data = zip_files(read(folder))
     sha = hashlib.sha256(data).hexdigest()
-    store(tree, "%s/%s.zip" % (kind, sha), data)
-    return {"url": "%s%s/%s.zip" % (base, kind, sha), "sha256": sha, "size": len(data)}
+    relative = "%s/%s.zip" % (kind, sha)
+    store(tree, relative, data)
+    return {"url": base + relative, "sha256": sha, "size": len(data)}
 
 
 def publish(args):
@@ -73,8 +74,9 @@ def publish(args):
     if args.launcher:
         launcher = open(args.launcher, "rb").read()
         launcher_sha = hashlib.sha256(launcher).hexdigest()
-        store(tree, "launchers/%s/OpenTIE-Launcher.exe" % launcher_sha[:12], launcher)
-        payload.update(launcher_url=base + "launchers/%s/OpenTIE-Launcher.exe" % launcher_sha[:12], launcher_sha256=launcher_sha, launcher_bytes=len(launcher))
+        relative = "launchers/%s/OpenTIE-Launcher.exe" % launcher_sha[:12]
+        store(tree, relative, launcher)
+        payload.update(launcher_url=base + relative, launcher_sha256=launcher_sha, launcher_bytes=len(launcher))
     if args.hd:
         payload["hd"] = pack(tree, base, "hd", args.hd)
     if args.data:
