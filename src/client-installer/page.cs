@@ -292,7 +292,7 @@ namespace OpenTIELauncher
             // Keep every hand-written profile setting.
             string replacement = remastered ? "remastered" : "original";
             var flight = System.Text.RegularExpressions.Regex.Match(yaml,
-                "(?ms)^flight:\\s*\\n(?:  .*\\n)*?  models:\\s*\\n    source:\\s*\"?(original|remastered)\"?");
+                "(?m)^flight:\\s*\\n(?:  .*\\n)*?  models:\\s*\\n    source:\\s*\"?(original|remastered)\"?");
             if (!flight.Success) throw new InvalidDataException("flight.models.source is missing from the settings file.");
             string updated = yaml.Substring(0, flight.Groups[1].Index) + replacement + yaml.Substring(flight.Groups[1].Index + flight.Groups[1].Length);
             if (updated == yaml) return;

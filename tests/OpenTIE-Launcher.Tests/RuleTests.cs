@@ -221,7 +221,7 @@ namespace OpenTIELauncher.Tests
                 File.WriteAllText(backup, "changed");
                 File.WriteAllText(config, File.ReadAllText(config + ".bak"));
                 Assert.Equal("The settings backup differs from the saved controls.", Refusal(() => GameLaunch.BackupSettings(rig.Settings)));
-                File.WriteAllText(config, "video:\n  width: 640\n");
+                File.WriteAllText(config, "flight:\n  fov: 90\nvideo:\n  models:\n    source: original\n");
                 Assert.Equal("flight.models.source is missing from the settings file.", Refusal(() => GameLaunch.SetFlightModelSource(rig.Settings, true)));
             }
         }
