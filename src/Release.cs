@@ -1,9 +1,4 @@
 using System;
-using System.Drawing;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace OpenTIELauncher
 {
