@@ -156,8 +156,8 @@ namespace OpenTIELauncher {
    LastRelease=null;
    NoLinks(root);Directory.CreateDirectory(root);
    if(GameRunning())throw new InvalidOperationException("Close the game before checking for updates.");
-   Release current=null;Exception currentErrorrr;
-   try{current=Installed();}catch(Exception e){currentErrorrr=e;Status("Checking for a repair...");}
+   Release current=null;Exception currentError;
+   try{current=Installed();}catch(Exception e){currentError=e;Status("Checking for a repair...");}
    Release latest=Latest();
    if(current!=null&&latest.Sequence<current.Sequence)throw new InvalidDataException("The server returned an older release. Keep using the installed version.");
    if(current!=null&&current.Version==latest.Version&&current.Sha256==latest.Sha256){
@@ -167,7 +167,7 @@ namespace OpenTIELauncher {
     latest.Folder=current.Folder;}
    string dir=VersionPath(latest);
    if(Directory.Exists(dir)){
-    try{ValidateFiles(dir,latest);}catch(Exception e){currentErrorrr=e;latest.Folder=latest.Version+"-"+Guid.NewGuid().ToString("N");dir=VersionPath(latest);}}
+    try{ValidateFiles(dir,latest);}catch(Exception e){currentError=e;latest.Folder=latest.Version+"-"+Guid.NewGuid().ToString("N");dir=VersionPath(latest);}}
    if(!Directory.Exists(dir)){
     string staging=Path.Combine(root,"staging-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(staging);
     try{
