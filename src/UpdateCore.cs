@@ -59,8 +59,7 @@ namespace OpenTIELauncher {
    r.Folder=outer.ContainsKey("installed_folder")?Text(outer,"installed_folder"):r.Version;
    Match(r.Folder,@"\A"+r.Version+"(-[a-f0-9]{32})?\\z");if(r.Size<1||r.Size>MaxDownload)throw new InvalidDataException("Update download size is invalid.");
    r.Url=new Uri(Text(data,"url"),UriKind.Absolute);
-   bool expectedUrl=InOrigin(r.Url)&&r.Url.AbsolutePath==origin.AbsolutePath.TrimEnd('/')+"/releases/"+r.Sha256+".zip";
-   if(!expectedUrl)throw new InvalidDataException("Update URL is outside the release server.");
+   if(!InOrigin(r.Url)||r.Url.AbsolutePath!=origin.AbsolutePath.TrimEnd('/')+"/releases/"+r.Sha256+".zip")throw new InvalidDataException("Update URL is outside the release server.");
    bool hasLauncher=data.ContainsKey("launcher_url")||data.ContainsKey("launcher_sha256")||data.ContainsKey("launcher_bytes");
    if(hasLauncher){
     if(!data.ContainsKey("launcher_url")||!data.ContainsKey("launcher_sha256")||!data.ContainsKey("launcher_bytes"))throw new InvalidDataException("Launcher update fields are incomplete.");
@@ -193,11 +192,11 @@ if(File.Exists(currentPath))File.Replace(pending,currentPath,Path.Combine(root,"
    using(var stream=new MemoryStream(archive))
    using(var zip=new ZipArchive(stream,ZipArchiveMode.Read)){
     if(zip.Entries.Count>20000)throw new InvalidDataException("Too many update files.");
-    foreach(ZipArchiveEntry candidate in zip.Entries){ZipArchiveEntry entry=candidate;expanded=checked(expanded+entry.Length);}
+    foreach(ZipArchiveEntry entry in zip.Entries)expanded=checked(expanded+entry.Length);
     if(expanded>MaxExpanded)throw new InvalidDataException("Expanded update is too large.");
     var drive=new DriveInfo(Path.GetPathRoot(Path.GetFullPath(directory)));
     if(drive.AvailableFreeSpace<expanded+64L*1024*1024)throw new IOException("Not enough free space for this update.");
-    foreach(ZipArchiveEntry candidate in zip.Entries){ZipArchiveEntry entry=candidate;
+    foreach(ZipArchiveEntry entry in zip.Entries){
      string name=entry.FullName;if(!name.StartsWith(entryRoot+"/",StringComparison.Ordinal))throw new InvalidDataException("Unexpected update root.");
      string relative=name.Substring(entryRoot.Length+1);
      if(relative.Length==0)continue;
@@ -333,11 +332,11 @@ if(File.Exists(currentPath))File.Replace(pending,currentPath,Path.Combine(root,"
    try{
     using(var zip=ZipFile.OpenRead(zipPath)){
      long expanded=0;
-     foreach(ZipArchiveEntry candidate in zip.Entries){var e=candidate;expanded=checked(expanded+e.Length);}
+     foreach(ZipArchiveEntry entry in zip.Entries)expanded=checked(expanded+entry.Length);
      if(expanded>8589934592L||zip.Entries.Count>40000)throw new InvalidDataException("Game file archive is too large.");
      var drive=new DriveInfo(Path.GetPathRoot(staging));
      if(drive.AvailableFreeSpace<expanded+64L*1024*1024)throw new IOException("Not enough free space for the game files.");
-     foreach(ZipArchiveEntry candidate in zip.Entries){ZipArchiveEntry entry=candidate;
+     foreach(ZipArchiveEntry entry in zip.Entries){
       string name=entry.FullName.Replace('\\','/');
       if(name.EndsWith("/"))continue;
       string[] parts=name.Split('/');
