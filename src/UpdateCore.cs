@@ -185,7 +185,7 @@ namespace OpenTIELauncher {
    envelope["installed_folder"]=latest.Folder;
    File.WriteAllText(pending,Serializer().Serialize(envelope),new UTF8Encoding(false));
    string currentPath=Path.Combine(root,"current.json");
-if(File.Exists(currentPath))File.Replace(pending,currentPath,Path.Combine(root,"previous.json"));else File.Move(pending,currentPath);
+   if(File.Exists(currentPath))File.Replace(pending,currentPath,Path.Combine(root,"previous.json"));else File.Move(pending,currentPath);
    Status("Ready to fly.");return latest;}
   public static void Extract(byte[] archive,string directory,string entryRoot){
    long expanded=0;var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -233,8 +233,7 @@ if(File.Exists(currentPath))File.Replace(pending,currentPath,Path.Combine(root,"
     try{
      if(File.Exists(destination)&&FileHash(destination)==sha256){Progress(100);return;}
      long have=File.Exists(part)?new FileInfo(part).Length:0;
-     if(have>size){File.Delete(part);have=0;
-     }
+     if(have>size){File.Delete(part);have=0;}
      if(have<size){
       Status(have>0?"Resuming download...":"Downloading...");
       if(TestFileFetch!=null)TestFileFetch(url,part,have);else FetchToFile(url,part,size,maximum);
