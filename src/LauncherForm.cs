@@ -232,7 +232,7 @@ namespace OpenTIELauncher
                           "    preference " + hdMode;
             string gameVersion = installed == null ? "-" : ReleaseVersion(installed.Sequence) +
                 " (" + installed.Version.Substring(0, 7) + ")";
-            version.Text = "LAUNCHER 2026.11.20.1813    GAME " + gameVersion;
+            version.Text = "LAUNCHER " + LauncherVersion.Text + "    GAME " + gameVersion;
         }
 
         static string ReleaseVersion(long ms)
@@ -319,7 +319,7 @@ namespace OpenTIELauncher
             Release feed = updater.LastRelease;
             if (feed == null || !feed.HasData) throw new InvalidDataException("The game files are not on the update server yet.");
             string archive = Path.Combine(updater.Root, "data-" + feed.DataSha256 + ".zip");
-            updater.DownloadVerifiedFile(feed.DataUrl, feed.DataSize, feed.DataSha256, archive, 4L * 1024 * 1024 * 1024);
+            updater.DownloadVerifiedFile(feed.DataUrl, feed.DataSize, feed.DataSha256, archive, UpdateCore.MaxDataDownload);
             updater.Status("Installing the game files...");
             updater.InstallGameData(archive, target);
             File.Delete(archive);
@@ -363,7 +363,7 @@ namespace OpenTIELauncher
         void InstallFeedHd(Release feed, string remastered)
         {
             string archive = Path.Combine(updater.Root, "hd-" + feed.HdSha256 + ".zip");
-            updater.DownloadVerifiedFile(feed.HdUrl, feed.HdSize, feed.HdSha256, archive, 2L * 1024 * 1024 * 1024);
+            updater.DownloadVerifiedFile(feed.HdUrl, feed.HdSize, feed.HdSha256, archive, UpdateCore.MaxHdDownload);
             updater.Status("Installing the HD graphics pack...");
             if (UpdateCore.HdPackWasDownloaded(remastered)) updater.UninstallHdPack(remastered);
             updater.InstallHdPack(archive, remastered, feed.HdSha256);

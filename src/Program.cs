@@ -54,7 +54,7 @@ namespace OpenTIELauncher
                     if (!acquired && webLaunch != null && WebLaunch.Parse(webLaunch) != null)
                     {
                         Directory.CreateDirectory(root);
-                        File.WriteAllText(Path.Combine(root, "web-launch.txt"), webLaunch);
+                        File.WriteAllText(Path.Combine(root, LauncherForm.WebRequestFile), webLaunch);
                         return 0;
                     }
                     if (!acquired) { if (resultPath != null) File.WriteAllText(resultPath, "Launcher already running."); return 3; }
