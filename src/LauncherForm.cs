@@ -148,9 +148,9 @@ namespace OpenTIELauncher
                 progress.Invalidate();
                 UpdateButtons();
                 RefreshFacts();
-                string plan = joinAfterJob;
+                string link = joinAfterJob;
                 joinAfterJob = null;
-                if (plan != null && args.Error == null) Launch(true, WebLaunch.Parse(plan));
+                if (link != null && args.Error == null) Launch(true, WebLaunch.Parse(link));
             };
             monitor.Tick += (sender, args) =>
             {
@@ -173,9 +173,9 @@ namespace OpenTIELauncher
                 }
                 else if (pendingWeb != null && installed != null)
                 {
-                    string plan = pendingWeb;
+                    string link = pendingWeb;
                     pendingWeb = null;
-                    StartWebJoin(plan);
+                    StartWebJoin(link);
                 }
             };
             Shown += (sender, args) =>
@@ -443,7 +443,7 @@ namespace OpenTIELauncher
                     Text = "To join this room, OpenTIE needs the TIE Fighter game files (about 600 MB). Download now?",
                     Location = new Point(24, 22), Size = new Size(472, 52)
                 };
-                var feed = new CheckBox
+                var alsoHd = new CheckBox
                 {
                     Text = "Also get the HD graphics pack (about 380 MB)", Checked = true,
                     Location = new Point(24, 84), Size = new Size(472, 30)
@@ -455,9 +455,9 @@ namespace OpenTIELauncher
                 no.DialogResult = DialogResult.Cancel;
                 box.AcceptButton = yes;
                 box.CancelButton = no;
-                box.Controls.AddRange(new Control[] { ask, feed, yes, no });
+                box.Controls.AddRange(new Control[] { ask, alsoHd, yes, no });
                 bool accepted = box.ShowDialog(this) == DialogResult.OK;
-                hd = feed.Checked;
+                hd = alsoHd.Checked;
                 return accepted;
             }
         }

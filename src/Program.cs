@@ -44,10 +44,10 @@ namespace OpenTIELauncher
                 {
                     if (webLaunch == null && !checkOnly && renderPath == null)
                     {
-                        string write = WebLaunch.FromFileName(Path.GetFileName(Application.ExecutablePath),
+                        string fileLink = WebLaunch.FromFileName(Path.GetFileName(Application.ExecutablePath),
                             WebLaunch.SavedCallsign(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)));
-                        WebLaunch parsed = WebLaunch.Parse(write);
-                        if (parsed != null && WebLaunch.ConsumeFileJoin(root, parsed.Room)) webLaunch = write;
+                        WebLaunch parsed = WebLaunch.Parse(fileLink);
+                        if (parsed != null && WebLaunch.ConsumeFileJoin(root, parsed.Room)) webLaunch = fileLink;
                     }
                     try { acquired = single.WaitOne(0); }
                     catch (AbandonedMutexException) { acquired = true; }
